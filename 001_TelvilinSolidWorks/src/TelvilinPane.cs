@@ -53,8 +53,8 @@ namespace Telvilin.SolidWorks
         private readonly Api api;
         private readonly Font connectedFont, baseFont, titleFont;
         private readonly ToolTip hints = new ToolTip();
-        private readonly TextBox code = new TextBox { Name = "code", UseSystemPasswordChar = true }, name = new TextBox { Name = "exportName" }, search = new TextBox();
-        private readonly Label state = new Label { AutoSize = true }, badge = new Label { Name = "connectionStatus", AutoSize = true }, coverState = new Label { AutoSize = true }, assetState = new Label { AutoSize = true };
+        private readonly TextBox code = new TextBox { Name = "code", UseSystemPasswordChar = true }, name = new TextBox { Name = "exportName" }, search = new TextBox { Name = "search" };
+        private readonly Label state = new Label { Name = "status", AutoSize = true }, badge = new Label { Name = "connectionStatus", AutoSize = true }, coverState = new Label { Name = "coverStatus", AutoSize = true }, assetState = new Label { AutoSize = true };
         private readonly ListBox assets = new ListBox { Name = "assets", Height = 88, IntegralHeight = false, DrawMode = DrawMode.OwnerDrawFixed, BorderStyle = BorderStyle.FixedSingle };
         private readonly ComboBox mode = new ComboBox { Name = "exportMode", DropDownStyle = ComboBoxStyle.DropDownList };
         private readonly TableLayoutPanel layout = Panel(), login = Panel(), library = Panel(), exportPanel = Panel();
