@@ -43,7 +43,7 @@ namespace Telvilin.Tests
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            ready.Wait();
+            if (!ready.Wait(TimeSpan.FromSeconds(60))) throw new TimeoutException("The host stand-in did not load the add-in.");
             Host = host; marshal = control;
         }
 
