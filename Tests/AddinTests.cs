@@ -11,9 +11,18 @@ namespace Telvilin.Tests
     public class AddinTests
     {
         [Fact]
-        public void HostLoadsTheAddinAndShowsThePane()
+        public void HostLoadsTheAddinShowsThePaneAndClosingRemovesIt()
         {
-            Assert.True(Ui.Run(() => Ui.Host.TaskPane.Controls.OfType<TelvilinPane>().Single().Visible));
+            Ui.Run(() =>
+            {
+                var host = new Host(Ui.Package);
+                host.Show();
+                var pane = host.TaskPane.Controls.OfType<TelvilinPane>().Single();
+                Assert.True(pane.Visible);
+                host.Close();
+                Assert.True(pane.IsDisposed);
+                Assert.Empty(host.TaskPane.Controls);
+            });
         }
 
         [Fact]

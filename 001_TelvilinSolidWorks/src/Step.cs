@@ -20,6 +20,8 @@ namespace Telvilin.SolidWorks
         public byte[] Thumbnail { get; private set; }
         public int Warnings { get; private set; }
 
+        private StepExport() { }
+
         public static StepExport Current(ISldWorks app)
         {
             if (Thread.CurrentThread != SwAddin.MainThread) throw new UiException("thread");

@@ -70,8 +70,10 @@ namespace LibraryService
                 else if (result is string) { body = Encoding.UTF8.GetBytes((string)result); type = "text/html; charset=utf-8"; }
                 else body = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(result));
             }
-            catch (Failure failure)
+            catch (Exception error)
             {
+                // A request that is not what the add-in sends, such as a body that is not JSON.
+                var failure = error as Failure ?? new Failure(400, "BAD_REQUEST");
                 status = failure.Status;
                 body = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new { error = new { code = failure.Code } }));
             }
@@ -109,7 +111,7 @@ namespace LibraryService
             if (caller == null) throw new Failure(401, "SESSION_EXPIRED");
             if (path == "/solidworks/connection" && method == "GET") return new { tenant = new { name = workspace }, role, effectivePlan = new { maxFileBytes } };
             if (path == "/solidworks/connection" && method == "DELETE") { connections.Remove(caller); return new { }; }
-            if (path == "/assets" && method == "GET") return new { assets = assets.Select(Row) };
+            if (path == "/assets" && method == "GET") return new { assets = assets.Select(Row).ToList() };
             if (path == "/assets" && method == "POST") return Store(request, body, null);
             Match match = Regex.Match(path, "^/assets/([0-9a-f-]{36})/(preview/thumbnail\\.png|preview/source|versions|thumbnail)$");
             Asset asset = match.Success ? assets.FirstOrDefault(a => a.Id == match.Groups[1].Value) : null;
