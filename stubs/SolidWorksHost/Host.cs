@@ -74,11 +74,13 @@ namespace SolidWorksHost
             Errors = 0;
             if (!File.Exists(FileName)) { Errors = (int)swFileLoadError_e.swFileNotFoundError; return null; }
             string text = File.ReadAllText(FileName);
-            if (!new[] { ".step", ".stp" }.Contains(Path.GetExtension(FileName).ToLowerInvariant()) || !text.StartsWith("ISO-10303-21;") || !text.TrimEnd().EndsWith("END-ISO-10303-21;")) { Errors = (int)swFileLoadError_e.swGenericError; return null; }
+            if (!IsStep(FileName) || !text.StartsWith("ISO-10303-21;") || !text.TrimEnd().EndsWith("END-ISO-10303-21;")) { Errors = (int)swFileLoadError_e.swGenericError; return null; }
             var model = new Document(Path.GetFileNameWithoutExtension(FileName), swDocumentTypes_e.swDocPART, text, this);
             SetActiveDocument(model);
             return model;
         }
+
+        private static bool IsStep(string path) { return new[] { ".step", ".stp" }.Contains(Path.GetExtension(path).ToLowerInvariant()); }
 
         private sealed class TaskpaneView : ITaskpaneView
         {
@@ -123,7 +125,7 @@ namespace SolidWorksHost
             public bool SaveAs(string Name, int Version, int Options, object ExportData, ref int Errors, ref int Warnings)
             {
                 Errors = Warnings = 0;
-                if (!new[] { ".step", ".stp" }.Contains(Path.GetExtension(Name).ToLowerInvariant())) { Errors = (int)swFileSaveError_e.swGenericSaveError; return false; }
+                if (!IsStep(Name)) { Errors = (int)swFileSaveError_e.swGenericSaveError; return false; }
                 int protocol;
                 bool ap203 = host.preferences.TryGetValue((int)swUserPreferenceIntegerValue_e.swStepAP, out protocol) && protocol == 203;
                 try
