@@ -57,7 +57,7 @@ namespace Telvilin.Tests
                 rig.Open();
                 Assert.Equal(English("library_count", 2), rig.Status);
                 rig.Type("search", "BRACK");
-                Assert.Equal(new[] { "Bracket · STEP · v1" }, Ui.Run(() => rig.Find<ListBox>("assets").Items.Cast<object>().Select(item => item.ToString()).ToArray()));
+                Assert.Equal(new[] { "Bracket · STEP · v1" }, rig.Rows);
                 rig.Seed(api, "Bracket2", false);
                 rig.Click("refresh");
                 Assert.Equal(English("library_count", 3), rig.Status);
@@ -103,7 +103,7 @@ namespace Telvilin.Tests
                 Ui.Run(() => { rig.Find<ComboBox>("exportMode").SelectedIndex = 1; });
                 rig.Click("upload");
                 Assert.Equal(English("success", "Part1"), rig.Status);
-                Assert.Equal(new[] { "Part1 · STEP · v2" }, Ui.Run(() => rig.Find<ListBox>("assets").Items.Cast<object>().Select(item => item.ToString()).ToArray()));
+                Assert.Equal(new[] { "Part1 · STEP · v2" }, rig.Rows);
                 Ui.Until(() => rig.Find<PictureBox>("cover").Image != null);
             }
         }

@@ -137,6 +137,7 @@ namespace Telvilin.Tests
 
         public T Find<T>(string name) where T : Control { return (T)Pane.Controls.Find(name, true).Single(); }
         public string Status { get { return Ui.Run(() => Find<Label>("status").Text); } }
+        public string[] Rows { get { return Ui.Run(() => Find<ListBox>("assets").Items.Cast<object>().Select(item => item.ToString()).ToArray()); } }
         public bool Shows(string name) { return Ui.Run(() => Find<Control>(name).Visible); }
         public void Type(string name, string text) { Ui.Run(() => { Find<Control>(name).Text = text; }); }
         public void Idle() { Ui.Until(() => !Find<Button>("cancel").Visible); }
