@@ -51,10 +51,17 @@ namespace Telvilin.Tests
                 {
                     form.Show();
                     form.Controls.OfType<Button>().Single(button => button.Text == "Install or update").PerformClick();
-                    return string.Join("|", form.Controls.OfType<Label>().Select(label => label.Text));
+                    string first = string.Join("|", form.Controls.OfType<Label>().Select(label => label.Text));
+                    // An earlier failed run leaves the detail box showing in the status label's place.
+                    form.Controls.OfType<Label>().Single(label => label.Text.StartsWith("Extract")).Visible = false;
+                    form.Controls.OfType<TextBox>().Single().Visible = true;
+                    File.Delete(Path.Combine(copy, "uninstall.ps1"));
+                    form.Controls.OfType<Button>().Single(button => button.Text == "Uninstall").PerformClick();
+                    return first + "#" + string.Join("|", form.Controls.Cast<Control>().Where(control => control.Visible).Select(control => control.Text));
                 }
             });
-            Assert.Contains("Extract the complete ZIP first. Missing file: config.json", status);
+            Assert.Contains("Extract the complete ZIP first. Missing file: config.json", status.Split('#')[0]);
+            Assert.Contains("Extract the complete ZIP first. Missing file: uninstall.ps1", status.Split('#')[1]);
         }
 
         private static string Copy()

@@ -198,6 +198,7 @@ namespace Telvilin.SolidWorks.Setup
             var missing = Workflow.MissingFile(root, uninstall);
             if (missing != null)
             {
+                detail.Visible = false; status.Visible = true;
                 status.Text = Say("Extract the complete ZIP first. Missing file: ", "请先完整解压 ZIP，缺少文件：") + missing;
                 return;
             }
