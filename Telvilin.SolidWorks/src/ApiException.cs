@@ -1,4 +1,4 @@
-using System; using SWPP = SolidWorks.Interop.swpublished; using System.Collections.Generic; using System.Drawing; using System.IO; using System.Linq; using System.Net; using System.Net.Http; using System.Runtime.InteropServices; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions; using System.Web; using System.Windows.Forms; using SolidWorks.Interop.sldworks;
+using System;
 namespace Telvilin.SolidWorks {
 /// <summary>
 /// The message always comes from the English text for the code, whatever Language is configured;

@@ -1,4 +1,4 @@
-using System.Collections.Generic; using System.IO; using System.Linq; using System.Text; using System.Web.Script.Serialization;
+using System.IO; using System.Web.Script.Serialization;
 namespace Telvilin.SolidWorks {
 public class Config { public string ServiceUrl { get; set; } public string PortalUrl { get; set; } public bool AllowLocalHttp { get; set; } public int TimeoutSeconds { get; set; } public string Profile { get; set; } public string Language { get; set; }
  /// <summary>

@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Security.Cryptography; using System.Text; using System.Web.Script.Serialization;
+using System; using System.IO; using System.Security.Cryptography; using System.Text; using System.Web.Script.Serialization;
 namespace Telvilin.SolidWorks {
 public class Credential { public string InstallationId { get; set; } public string InstallationSecret { get; set; } public string ConnectionId { get; set; } public string AccessToken { get; set; } }
 public sealed class Vault {

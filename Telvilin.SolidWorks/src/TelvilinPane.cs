@@ -11,9 +11,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.Reflection;
-using System.Security.Cryptography;
-using Telvilin.SolidWorks;
 using SolidWorks.Interop.sldworks;
 
 namespace Telvilin.SolidWorks
