@@ -48,7 +48,7 @@ namespace Telvilin.SolidWorks
         private readonly Config config;
         private readonly Vault vault;
         private readonly Api api;
-        private readonly Font connectedFont, baseFont, titleFont;
+        private readonly Font boldFont, baseFont, titleFont;
         private readonly ToolTip hints = new ToolTip();
         private readonly TextBox code = new TextBox { Name = "code", UseSystemPasswordChar = true }, name = new TextBox { Name = "exportName" }, search = new TextBox { Name = "search" };
         private readonly Label state = new Label { Name = "status", AutoSize = true }, badge = new Label { Name = "connectionStatus", AutoSize = true }, coverState = new Label { Name = "coverStatus", AutoSize = true }, assetState = new Label { AutoSize = true };
@@ -75,7 +75,7 @@ namespace Telvilin.SolidWorks
             BackColor = Color.White;
             ForeColor = Color.FromArgb(40, 55, 70);
             baseFont = UiFonts.ForApplication(sw); this.Font = baseFont;
-            connectedFont = new Font(this.Font, FontStyle.Bold); titleFont = new Font(this.Font.FontFamily, this.Font.SizeInPoints + 1f, FontStyle.Bold);
+            boldFont = new Font(this.Font, FontStyle.Bold); titleFont = new Font(this.Font.FontFamily, this.Font.SizeInPoints + 1f, FontStyle.Bold);
             Padding = new Padding(10);
             Controls.Add(layout);
             var header = new TableLayoutPanel { AutoSize = true, ColumnCount = 3, Dock = DockStyle.Top };
@@ -173,7 +173,7 @@ namespace Telvilin.SolidWorks
             row.Controls.Add(input, 1, 0);
             return row;
         }
-        private void Section(TableLayoutPanel parent, string key) { Add(parent, new Label { Text = Texts.Get(key), AutoSize = true, UseCompatibleTextRendering = false, Font = connectedFont, Margin = new Padding(0, 10, 0, 3) }); }
+        private void Section(TableLayoutPanel parent, string key) { Add(parent, new Label { Text = Texts.Get(key), AutoSize = true, UseCompatibleTextRendering = false, Font = boldFont, Margin = new Padding(0, 10, 0, 3) }); }
         private bool HasAccess { get { return !string.IsNullOrEmpty(api.Credential.AccessToken); } }
         private void UpdateState()
         {
@@ -183,7 +183,7 @@ namespace Telvilin.SolidWorks
             var selected = Selected;
             badge.Text = connected ? Texts.Get("connected", Json.Text(Json.Object(context, "tenant"), "name")) : Texts.Get(access ? "restored" : "authorize");
             badge.ForeColor = connected ? Color.FromArgb(28, 128, 76) : Color.FromArgb(95, 113, 130);
-            badge.Font = connected ? connectedFont : this.Font;
+            badge.Font = connected ? boldFont : this.Font;
             login.Visible = !access; actions.Visible = access; library.Visible = connected; exportPanel.Visible = connected;
             // Disabling every layout child blocks input while busy. The status labels are turned
             // back on so they stay readable, and cancel is enabled again below.
@@ -238,10 +238,9 @@ namespace Telvilin.SolidWorks
         private async Task LoadCover()
         {
             if (closing) return;
-            var sync = SynchronizationContext.Current;
             // Continuations after the awaits must run on the UI thread because they touch
             // controls. Install a WinForms context if the host thread has none.
-            if (!(sync is WindowsFormsSynchronizationContext)) SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            if (!(SynchronizationContext.Current is WindowsFormsSynchronizationContext)) SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             if (thumbnail != null) thumbnail.Cancel();
             SetCover(null);
             var selected = Selected;
@@ -271,11 +270,11 @@ namespace Telvilin.SolidWorks
                 if (!IsDisposed && object.ReferenceEquals(Selected, selected))
                 {
                     coverState.Text = Texts.Get("cover_missing");
-                    var api = e as ApiException;
+                    var apiError = e as ApiException;
                     // A 401 means the stored token is no longer accepted. Forget it, persist the
                     // empty credential and drop the library so the pane falls back to the login
                     // view.
-                    if (api != null && api.Status == 401) { this.api.Forget(); vault.Save(this.api.Credential); ClearLibrary(); UpdateState(); }
+                    if (apiError != null && apiError.Status == 401) { api.Forget(); vault.Save(api.Credential); ClearLibrary(); UpdateState(); }
                 }
             }
             finally
@@ -405,10 +404,9 @@ namespace Telvilin.SolidWorks
             // Only one operation runs at a time. A click while one is pending is ignored rather
             // than queued, and nothing starts once disposal has begun.
             if (operation != null || closing) return;
-            var sync = SynchronizationContext.Current;
             // Same as in LoadCover: without a WinForms context, code after the await could resume
             // off the UI thread.
-            if (!(sync is WindowsFormsSynchronizationContext)) SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            if (!(SynchronizationContext.Current is WindowsFormsSynchronizationContext)) SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             using (var source = new CancellationTokenSource())
             {
                 operation = source; UpdateState(); state.Text = Texts.Get("busy");
@@ -421,7 +419,7 @@ namespace Telvilin.SolidWorks
                         state.Text = Texts.Error(e);
                         // Same 401 handling as for covers. UpdateState in the finally redraws the
                         // pane afterwards.
-                        var api = e as ApiException; if (api != null && api.Status == 401) { this.api.Forget(); vault.Save(this.api.Credential); ClearLibrary(); }
+                        var apiError = e as ApiException; if (apiError != null && apiError.Status == 401) { api.Forget(); vault.Save(api.Credential); ClearLibrary(); }
                     }
                 }
                 finally { operation = null; UpdateState(); }
@@ -444,7 +442,7 @@ namespace Telvilin.SolidWorks
             base.Dispose(disposing);
             // Fonts are disposed after base.Dispose, because child controls still use them until
             // they are torn down.
-            if (disposing) { hints.Dispose(); connectedFont.Dispose(); titleFont.Dispose(); baseFont.Dispose(); }
+            if (disposing) { hints.Dispose(); boldFont.Dispose(); titleFont.Dispose(); baseFont.Dispose(); }
         }
         private void DrawAsset(object sender, DrawItemEventArgs e)
         {
@@ -462,7 +460,7 @@ namespace Telvilin.SolidWorks
             // always gets its measured width.
             var nameRect = new Rectangle(e.Bounds.X + 8, e.Bounds.Y, Math.Max(0, e.Bounds.Width - versionWidth - 16), e.Bounds.Height);
             var versionRect = new Rectangle(e.Bounds.Right - versionWidth - 5, e.Bounds.Y, versionWidth, e.Bounds.Height);
-            TextRenderer.DrawText(e.Graphics, AssetNames.Display(asset.Value), selected ? connectedFont : Font, nameRect, SystemColors.ControlText, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+            TextRenderer.DrawText(e.Graphics, AssetNames.Display(asset.Value), selected ? boldFont : Font, nameRect, SystemColors.ControlText, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
             TextRenderer.DrawText(e.Graphics, version, Font, versionRect, Color.FromArgb(80, 95, 110), TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.Right);
             if ((e.State & DrawItemState.Focus) != 0) e.DrawFocusRectangle();
         }
