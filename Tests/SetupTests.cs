@@ -45,7 +45,7 @@ namespace Telvilin.Tests
         {
             string copy = Copy();
             File.Delete(Path.Combine(copy, "config.json"));
-            string status = Ui.Run(() =>
+            string[] status = Ui.Run(() =>
             {
                 using (var form = new SetupForm(copy, "en"))
                 {
@@ -57,11 +57,11 @@ namespace Telvilin.Tests
                     form.Controls.OfType<TextBox>().Single().Visible = true;
                     File.Delete(Path.Combine(copy, "uninstall.ps1"));
                     form.Controls.OfType<Button>().Single(button => button.Text == "Uninstall").PerformClick();
-                    return first + "#" + string.Join("|", form.Controls.Cast<Control>().Where(control => control.Visible).Select(control => control.Text));
+                    return new[] { first, string.Join("|", form.Controls.Cast<Control>().Where(control => control.Visible).Select(control => control.Text)) };
                 }
             });
-            Assert.Contains("Extract the complete ZIP first. Missing file: config.json", status.Split('#')[0]);
-            Assert.Contains("Extract the complete ZIP first. Missing file: uninstall.ps1", status.Split('#')[1]);
+            Assert.Contains("Extract the complete ZIP first. Missing file: config.json", status[0]);
+            Assert.Contains("Extract the complete ZIP first. Missing file: uninstall.ps1", status[1]);
         }
 
         private static string Copy()
